@@ -14,6 +14,27 @@ using UnityEngine.SceneManagement;
 
 namespace JupiterIncident
 {
+    [BepInPlugin(Guid, Name, Version)]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string Guid = "JupiterIncident";
+        public const string Name = "Jupiter Incident";
+        public const string Version = "1.0.0";
+
+        public static ManualLogSource Log;
+
+        void Awake()
+        {
+            Log = Logger;
+            ModConfig.Bind(Config);
+            // The models and sounds ship in an assets folder beside the plug-in's dll.
+            ModAssets.Load(Path.Combine(Path.GetDirectoryName(Info.Location), "assets"), this);
+            Content.Register();
+            new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
+            Log.LogInfo($"{Name} {Version} loaded");
+        }
+    }
+
     public static class Content
     {
         public static Item BodyWatkins, BodyOAlgo, BodyWaldron, BlackBoxItem, LaserGunItem;

@@ -1,0 +1,2 @@
+// placeholder, replaced by the example helper
+static class Program { static void Main() { } }
