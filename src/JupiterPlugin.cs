@@ -31,7 +31,7 @@ namespace JupiterIncident
             ModAssets.Load(Path.Combine(Path.GetDirectoryName(Info.Location), "assets"), this);
             Content.Register();
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
-            Log.LogInfo($"{Name} {Version} loaded");
+            Log.LogInfo($"{Name} {Version} loaded: {Content.AllItems.Count} items and the {Content.KeysType.enemyName} registered, config {Config.ConfigFilePath}");
         }
     }
 

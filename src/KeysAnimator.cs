@@ -39,7 +39,8 @@ public class KeysAnimator : MonoBehaviour
             bones[i] = new GameObject(m.Bones[i].Name).transform;
         }
         var smr = gameObject.AddComponent<SkinnedMeshRenderer>();
-        // Parents are set in a second pass, so a bone may name a parent that comes later in the file.
+        // Parents are set in a second pass, so a bone may name a parent that comes later in the
+        // file.
         for (int i = 0; i < bones.Length; i++)
         {
             JimModel.Bone b = m.Bones[i];

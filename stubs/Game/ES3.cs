@@ -6,7 +6,7 @@ using System.Text.Json;
 
 public static class ES3
 {
-    static readonly JsonSerializerOptions Json = new JsonSerializerOptions { IncludeFields = true };
+    static readonly JsonSerializerOptions Json = new JsonSerializerOptions { IncludeFields = true, IgnoreReadOnlyProperties = true };
 
     public static bool KeyExists(string key, string filePath)
     {

@@ -166,7 +166,6 @@ public static partial class GameActors
         item.itemId = id;
         item.weight = weight;
         item.twoHanded = item.twoHandedAnimation = twoHanded;
-        item.grabAnim = twoHanded ? "HoldLung" : null;
         item.isConductiveMetal = metal;
         item.isScrap = scrap;
         item.minValue = 20;

@@ -21,19 +21,26 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
-        // Casts down through p from maxDistance above to maxDistance below; the floor nearest p wins.
-        // Every floor counts as walkable, so areaMask is not looked at.
+        // The nearest uncovered floor point within maxDistance: a downward cast through the point, then through
+        // rings of 8 points 0.5 m apart, nearest ring first, until no farther ring can win. Every floor counts as
+        // walkable, so areaMask is not looked at.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default;
             hit.distance = float.PositiveInfinity;
-            foreach (var h in Physics.Cast(sourcePosition + Vector3.up * maxDistance, Vector3.down, 2f * maxDistance, 0f, 1 << 8, QueryTriggerInteraction.Ignore))
-            {
-                float d = Mathf.Abs(h.point.y - sourcePosition.y);
-                // 0.7 is about a 45 degree slope, the steepest floor accepted.
-                if (h.normal.y > 0.7f && d < hit.distance)
-                    hit = new NavMeshHit { position = h.point, distance = d, hit = true };
-            }
+            for (float r = 0f; r <= maxDistance && r < hit.distance; r += 0.5f)
+                for (int i = 0; i < (r > 0f ? 8 : 1); i++)
+                {
+                    var p = sourcePosition + Quaternion.Euler(0f, i * 45f, 0f) * Vector3.forward * r;
+                    foreach (var h in Physics.Cast(p + Vector3.up * maxDistance, Vector3.down, 2f * maxDistance, 0f, 1 << 8, QueryTriggerInteraction.Ignore))
+                    {
+                        float d = Vector3.Distance(h.point, sourcePosition);
+                        // 0.7 is about a 45 degree slope, the steepest floor accepted. A top face covered by
+                        // another solid (floor under a wall or a raised step) is not walkable.
+                        if (h.normal.y > 0.7f && d <= maxDistance && d < hit.distance && Physics.OverlapSphere(h.point + Vector3.up * 0.05f, 0f, 1 << 8, QueryTriggerInteraction.Ignore).Length == 0)
+                            hit = new NavMeshHit { position = h.point, distance = d, hit = true };
+                    }
+                }
             return hit.hit;
         }
     }
