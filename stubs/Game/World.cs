@@ -112,6 +112,8 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipLeave()
     {
+        if (inShipPhase || shipIsLeaving)
+            return;
         shipIsLeaving = true;
         StartCoroutine(Leave());
     }
