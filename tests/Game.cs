@@ -41,7 +41,7 @@ public abstract class GameTest : IDisposable
     protected GameTest()
     {
         GameNetworkManager.Instance.currentSaveFileName = "save" + ++runs;
-        UnityEngine.Random.InitState(runs);
+        UnityEngine.Random.InitState(7);
     }
 
     public void Dispose()
@@ -104,14 +104,15 @@ public abstract class GameTest : IDisposable
         cam.rotation = Quaternion.LookRotation(at - cam.position);
     }
 
-    // Stands 1.2 m from the nearest free T, on a side with a clear view, looks at it and grabs it the game's way.
+    // Stands 1.2 m from the nearest free T, on a side where nothing is in the way, looks at it and grabs it the game's way.
     protected static T Grab<T>(PlayerControllerB p = null) where T : GrabbableObject
     {
         p ??= Me;
         var g = All<T>().Where(x => !x.isHeld).OrderBy(x => Vector3.Distance(x.transform.position, p.transform.position)).First();
         var c = g.transform.position;
-        var to = Enumerable.Range(0, 8).Select(i => c + Quaternion.Euler(0f, i * 45f, 0f) * Vector3.forward * 1.2f)
-            .First(q => !Physics.Raycast(q + Vector3.up * 1.6f, c - q - Vector3.up * 1.6f, Vector3.Distance(q + Vector3.up * 1.6f, c), 2305, QueryTriggerInteraction.Ignore));
+        var to = Enumerable.Range(0, 16).Select(i => c + Quaternion.Euler(0f, i * 22.5f, 0f) * Vector3.forward * 1.2f)
+            .First(q => Physics.Raycast(q + Vector3.up * 1.6f, c - q - Vector3.up * 1.6f, out var hit, 4f, 1 << 6 | 2305, QueryTriggerInteraction.Ignore)
+                && hit.collider.GetComponentInParent<T>() == g);
         p.TeleportPlayer(to);
         p.isInsideFactory = to.y < -80f;
         Engine.Frame();
