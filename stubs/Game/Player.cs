@@ -23,7 +23,6 @@ namespace GameNetcodeStuff
 {
     public class PlayerControllerB : NetworkBehaviour
     {
-        public string playerUsername;
         public bool isPlayerControlled = true, isPlayerDead, isInsideFactory, isInHangarShipRoom, isInElevator;
         public bool inTerminalMenu, inSpecialInteractAnimation, twoHanded;
         public EnemyAI inAnimationWithEnemy;
@@ -204,7 +203,6 @@ public static partial class GameActors
         body.radius = 0.4f;
         go.AddComponent<NetworkObject>();
         var p = go.AddComponent<GameNetcodeStuff.PlayerControllerB>();
-        p.playerUsername = name;
         p.playerBodyAnimator = go.AddComponent<Animator>();
         p.movementAudio = go.AddComponent<AudioSource>();
         p.movementAudio.outputAudioMixerGroup = ScriptableObject.CreateInstance<AudioMixerGroup>();

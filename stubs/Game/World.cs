@@ -307,7 +307,6 @@ public class HUDManager : NetworkBehaviour
     public AudioSource UIAudio;
     public TextMeshProUGUI chatText;
     public ScreenShakeType lastShake;
-    public int shakeCount;
     public List<ScanNodeProperties> scannedNodes = new List<ScanNodeProperties>();
     float playerPingingScan;
 
@@ -319,7 +318,6 @@ public class HUDManager : NetworkBehaviour
     public void ShakeCamera(ScreenShakeType shakeType)
     {
         lastShake = shakeType;
-        shakeCount++;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

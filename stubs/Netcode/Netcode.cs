@@ -40,8 +40,6 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton { get; private set; }
         public bool IsHost { get; private set; }
-        public bool IsServer => IsHost;
-        public bool IsClient => IsHost;
         public ulong LocalClientId { get; private set; }
         public readonly List<ulong> ConnectedClientsIds = new List<ulong>();
         // A host session's server clock is the host's own clock.
@@ -148,7 +146,6 @@ namespace Unity.Netcode
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject.NetworkObjectId;
         public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
-        public bool IsServer => IsHost;
         public bool IsOwner => IsHost;
 
         public virtual void OnDestroy()

@@ -147,7 +147,6 @@ namespace UnityEngine
             float t => Time.time >= t - 1e-4f,
             Coroutine k => k.done,
             AsyncOperation a => a.isDone,
-            CustomYieldInstruction y => !y.keepWaiting,
             _ => true,
         };
 
@@ -306,11 +305,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-    }
-
-    public abstract class CustomYieldInstruction
-    {
-        public abstract bool keepWaiting { get; }
     }
 
     public static class Random

@@ -208,12 +208,6 @@ namespace UnityEngine
             if (routine != null)
                 routine.done = true;
         }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var c in Engine.routines.Where(c => c.owner == this))
-                c.done = true;
-        }
     }
 
     public class ScriptableObject : Object

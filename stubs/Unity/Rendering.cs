@@ -110,13 +110,8 @@ namespace UnityEngine
         }
 
         public void SetColor(string name, Color value) => props[name] = value;
-        public Color GetColor(string name) => Get<Color>(name);
         public void SetFloat(string name, float value) => props[name] = value;
-        public float GetFloat(string name) => Get<float>(name);
         public void SetTexture(string name, Texture value) => props[name] = value;
-        public Texture GetTexture(string name) => Get<Texture>(name);
-
-        T Get<T>(string name) => props.TryGetValue(name, out var v) ? (T)v : default;
     }
 
     public class Texture : Object
@@ -128,13 +123,10 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public TextureFormat format;
-
         public Texture2D(int width, int height, TextureFormat textureFormat = TextureFormat.RGBA32, bool mipChain = true)
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
 
         // Takes the size from the PNG header (IHDR width and height at bytes 16 and 20); pixels are not decoded.
@@ -229,8 +221,6 @@ namespace UnityEngine
         readonly Dictionary<string, bool> flags = new Dictionary<string, bool>();
 
         public void SetBool(string name, bool value) => flags[name] = value;
-        public bool GetBool(string name) => flags.TryGetValue(name, out var v) && v;
-        public void SetTrigger(string name) => flags[name] = true;
         public void ResetTrigger(string name) => flags[name] = false;
     }
 }

@@ -13,8 +13,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => kids.Count;
-        public Transform GetChild(int index) => kids[index];
 
         public Vector3 position
         {
