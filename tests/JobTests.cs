@@ -53,7 +53,7 @@ public class JobTests : GameTest
         ModConfig.BlackBoxValue.Value = 78;
         ModConfig.LaserGunValue.Value = 79;
         ModConfig.EventChance.Value = 0f;
-        Land("Vow");
+        Land("Marsh");
         Assert.Empty(All<AstronautBodyItem>());
         Leave();
         ModConfig.ForceEvent.Value = false;
@@ -87,7 +87,7 @@ public class JobTests : GameTest
     public void Terminal2011_InOrbitRoutesToTitanLandsAndStages()
     {
         ModConfig.EventChance.Value = 0f;
-        Route("Vow");
+        Route("Marsh");
         Assert.Contains("* 85 Titan", Term.Submit("moons"));
         Assert.Contains("Routing to 85-Titan", Term.Submit("2011"));
         Until(() => Sor.shipHasLanded, 15f);
@@ -164,7 +164,7 @@ public class JobTests : GameTest
     [Fact]
     public void Keys_ChaseGrabAndKillAVisiblePlayer()
     {
-        Land("Vow");
+        Land("Marsh");
         Enter();
         var k = KeysAhead(8f);
         Until(() => k.CurrentMode == KeysAI.Mode.Chase, 1f);
@@ -201,7 +201,7 @@ public class JobTests : GameTest
     [Fact]
     public void Keys_FollowPlayersThroughADoorAndGoWhenTheShipLeaves()
     {
-        Land("Vow");
+        Land("Marsh");
         foreach (var e in Rm.SpawnedEnemies)
             e.KillEnemyOnOwnerClient();
         var door = All<EntranceTeleport>().First(e => e.entranceId == 0 && !e.isEntranceToBuilding);
@@ -252,7 +252,7 @@ public class JobTests : GameTest
     [Fact]
     public void DebugKeys_F7PhaseF6BoxF2ReloadsHoldOffsets()
     {
-        Land("Vow");
+        Land("Marsh");
         Press("F7");
         Assert.False(JupiterEvent.KeysPhase);
         ModConfig.DebugKeys.Value = true;

@@ -66,7 +66,7 @@ public class RuleTests : GameTest
     [Fact]
     public void Net_DeliversEachOpsFieldsInOrder()
     {
-        Land("Vow");
+        Land("Marsh");
         var k = SpawnKeys(new Vector3(20f, -120f, -20f));
         var w = Net.Begin(Op.EatEnemy);
         w.WriteValueSafe(k.NetworkObjectId);

@@ -36,7 +36,7 @@ public static class GameBoot
         Box("FireExitShed", new Vector3(40, 1.5f, -41), new Vector3(3, 3, 2));
 
         var sor = new GameObject("StartOfRound").AddComponent<StartOfRound>();
-        string[] moons = { "41 Experimentation", "220 Assurance", "56 Vow", "21 Offense", "85 Titan" };
+        string[] moons = { "12 Basalt", "30 Ember", "47 Marsh", "63 Tundra", "85 Titan" };
         sor.levels = moons.Select((m, i) =>
         {
             var l = ScriptableObject.CreateInstance<SelectableLevel>();

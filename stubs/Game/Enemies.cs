@@ -250,9 +250,9 @@ public static partial class GameActors
     public static EnemyType MakeVanillaEnemy()
     {
         var t = ScriptableObject.CreateInstance<EnemyType>();
-        t.name = t.enemyName = "Hoarding bug";
+        t.name = t.enemyName = "Crawler";
         t.canDie = true;
-        var go = Template("HoardingBug");
+        var go = Template("Crawler");
         go.tag = "Enemy";
         go.layer = 19;
         go.AddComponent<NetworkObject>();

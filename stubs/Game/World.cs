@@ -210,7 +210,7 @@ public class RoundManager : NetworkBehaviour
 
     void Door(int id, bool outside, Vector3 pos, Vector3 facing)
     {
-        var door = GameBoot.Node(outside ? "EntranceTeleportA" : "EntranceTeleportB", pos, facility.transform);
+        var door = GameBoot.Node(outside ? "EntranceOutside" : "EntranceInside", pos, facility.transform);
         door.rotation = Quaternion.LookRotation(facing);
         door.gameObject.AddComponent<AudioSource>();
         var e = door.gameObject.AddComponent<EntranceTeleport>();
@@ -287,7 +287,7 @@ public class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance;
     public PlayerControllerB localPlayerController;
-    public string currentSaveFileName = "LCSaveFile1";
+    public string currentSaveFileName = "SaveFile1";
 
     void Awake()
     {
@@ -365,13 +365,13 @@ public class Terminal : MonoBehaviour
         var node = ScriptableObject.CreateInstance<TerminalNode>();
         node.clearPreviousText = true;
         if (word == "help")
-            node.displayText = ">MOONS\nTo see the list of moons the autopilot can route to.\n\n>HELP\nTo see this list of commands.\n";
+            node.displayText = "Commands:\n* moons: the moons the autopilot can route to\n* help: this list\n";
         else if (word == "moons")
             node.displayText = "Moons:\n" + string.Join("\n", levels.Select(l => "* " + l.PlanetName)) + "\n";
         else if (moon != null)
             node.displayText = "Routing to " + moon.PlanetName + "...\n";
         else
-            node.displayText = "[There was no action supplied with the word.]\n";
+            node.displayText = "Unknown command.\n";
         node.displayText = "\n\n" + node.displayText + "\n";
         return node;
     }
