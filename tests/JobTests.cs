@@ -196,6 +196,9 @@ public class JobTests : GameTest
             Assert.Equal(hp -= 5, k.enemyHP);
         }
         Assert.True(k.isEnemyDead);
+        Engine.Run(1f);
+        var death = ModAssets.Keys.Clips["Death"];
+        Assert.True(Mathf.Abs(Quaternion.Dot(death.Rotations[(death.Frames - 1) * ModAssets.Keys.Bones.Count], k.keysAnimator.bones[0].localRotation)) > 0.999f);
     }
 
     [Fact]

@@ -66,6 +66,12 @@ namespace UnityEngine
 
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
+            // The engine reports a missing clip and plays nothing.
+            if (clip == null)
+            {
+                Console.Error.WriteLine("PlayOneShot was called with a null AudioClip.");
+                return;
+            }
             oneShotEnd = Mathf.Max(oneShotEnd, Time.time + clip.length / Mathf.Abs(pitch));
         }
 
