@@ -170,24 +170,20 @@ namespace Unity.Netcode
 
     public class FastBufferWriter : IDisposable
     {
-        byte[] buffer;
-        readonly int maxSize;
+        readonly byte[] buffer;
 
         public int Length { get; private set; }
 
         public FastBufferWriter(int size, Allocator allocator, int maxSize = -1)
         {
-            buffer = new byte[size];
-            this.maxSize = Math.Max(size, maxSize);
+            buffer = new byte[Math.Max(size, maxSize)];
         }
 
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             int end = Length + Unsafe.SizeOf<T>();
-            if (end > maxSize)
-                throw new OverflowException("Buffer full");
             if (end > buffer.Length)
-                Array.Resize(ref buffer, Math.Min(maxSize, Math.Max(end, buffer.Length * 2)));
+                throw new OverflowException("Buffer full");
             MemoryMarshal.Write(buffer.AsSpan(Length), in value);
             Length = end;
         }

@@ -135,16 +135,17 @@ namespace UnityEngine
             }
         }
 
+        static readonly Vector3[] Axes = { Vector3.right, Vector3.up, Vector3.forward };
+
         // Slab test: t is the entry distance (negative when the origin is inside), n the entered face's normal.
         static bool Slab(Bounds b, Vector3 o, Vector3 d, out float t, out Vector3 n)
         {
             t = float.NegativeInfinity;
             n = Vector3.zero;
             float far = float.PositiveInfinity;
-            var axes = new[] { Vector3.right, Vector3.up, Vector3.forward };
             for (int i = 0; i < 3; i++)
             {
-                float lo = Vector3.Dot(b.min, axes[i]), hi = Vector3.Dot(b.max, axes[i]), oi = Vector3.Dot(o, axes[i]), di = Vector3.Dot(d, axes[i]);
+                float lo = Vector3.Dot(b.min, Axes[i]), hi = Vector3.Dot(b.max, Axes[i]), oi = Vector3.Dot(o, Axes[i]), di = Vector3.Dot(d, Axes[i]);
                 if (di == 0f)
                 {
                     if (oi < lo || oi > hi)
@@ -155,7 +156,7 @@ namespace UnityEngine
                 if (Math.Min(t1, t2) > t)
                 {
                     t = Math.Min(t1, t2);
-                    n = axes[i] * -Math.Sign(di);
+                    n = Axes[i] * -Math.Sign(di);
                 }
                 far = Math.Min(far, Math.Max(t1, t2));
             }
