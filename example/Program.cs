@@ -15,6 +15,9 @@ static class Program
 
     static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
 
+    // Whether the local player's death has been told; the host game's HUD shows it once, until a revive.
+    static bool toldDead;
+
     static void Main()
     {
         Chainloader.Load(typeof(JupiterIncident.Plugin).Assembly);
@@ -38,6 +41,8 @@ static class Program
             }
             // Every command takes at least one frame, so a pressed key or a use is seen by the game.
             Engine.Frame();
+            if (Me.isPlayerDead && !toldDead) Console.WriteLine($"You died ({Me.causeOfDeath}).");
+            toldDead = Me.isPlayerDead;
         }
     }
 
