@@ -31,7 +31,11 @@ namespace JupiterIncident
         {
             foreach (var g in spawned)
             {
-                if (g != null) UnityEngine.Object.Destroy(g);
+                if (g == null) continue;
+                // The pool meshes are built at runtime and outlive their objects, so they go too.
+                foreach (var mf in g.GetComponentsInChildren<MeshFilter>(true))
+                    UnityEngine.Object.Destroy(mf.sharedMesh);
+                UnityEngine.Object.Destroy(g);
             }
             spawned.Clear();
         }

@@ -206,7 +206,11 @@ namespace JupiterIncident
                     // Keeps bodies at least 8 m apart. The first body has nothing placed yet, so
                     // only the wall test can reject its candidates.
                     if (placed.Any(p => Vector3.Distance(p, c) < 8f)) continue;
-                    if (AgainstWall(NavPos(c, 1f), size, out pos, out rot)) break;
+                    if (AgainstWall(NavPos(c, 1f), size, out var wallPos, out var wallRot))
+                    {
+                        pos = wallPos; rot = wallRot;
+                        break;
+                    }
                 }
 
                 placed.Add(pos);

@@ -687,7 +687,7 @@ namespace JupiterIncident
             const int bites = 4;
             for (int i = 0; i < bites; i++)
             {
-                if (heldPlayer == null) yield break; // released when hit
+                if (heldPlayer == null) break; // released when hit
                 if (local) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big);
                 if (creatureSFX != null && ModAssets.KeysCall != null)
                     creatureSFX.PlayOneShot(ModAssets.KeysCall, 0.35f);

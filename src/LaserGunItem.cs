@@ -57,7 +57,15 @@ public class LaserGunItem : GrabbableObject
     public void DebugFireAt(Vector3 target)
     {
         if (playerHeldBy == null || insertedBattery == null || insertedBattery.empty) return;
-        insertedBattery.charge = Max(0, insertedBattery.charge - 1f / Max(1, ModConfig.LaserShots.Value));
+        float cost = 1f / Max(1, ModConfig.LaserShots.Value);
+        insertedBattery.charge = Max(0, insertedBattery.charge - cost);
+        // Empties and syncs the battery the same way a normal shot does.
+        if (insertedBattery.charge < cost * 0.5f)
+        {
+            insertedBattery.charge = 0;
+            insertedBattery.empty = true;
+        }
+        SyncBatteryServerRpc((int)(insertedBattery.charge * Range));
         var dir = (target - playerHeldBy.gameplayCamera.transform.position).normalized;
         Fire(dir);
     }

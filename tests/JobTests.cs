@@ -81,6 +81,16 @@ public class JobTests : GameTest
         ModConfig.IgnoreSaveFlag.Value = true;
         Land("Titan");
         Assert.Equal(3, All<AstronautBodyItem>().Length);
+        // In open rooms with no wall, each body rests on the floor at its own spot, turned at random.
+        Leave();
+        ModConfig.ForceEvent.Value = false;
+        Land("Titan");
+        foreach (var t in All<Transform>().Where(t => t.name.EndsWith("Wall")))
+            Object.Destroy(t.gameObject);
+        Engine.Frame();
+        ModConfig.ForceEvent.Value = true;
+        JupiterEvent.HostAfterScrapSpawned(Rm);
+        Assert.All(All<AstronautBodyItem>(), b => Assert.NotEqual(Quaternion.identity, b.transform.rotation));
     }
 
     [Fact]
@@ -171,6 +181,13 @@ public class JobTests : GameTest
         Assert.Equal(KeysAI.Mode.Chase, k.CurrentMode);
         Until(() => Me.inAnimationWithEnemy == k, 10f);
         Assert.Same(k, Me.inAnimationWithEnemy);
+        // A hit mid-bite frees the player, and the Keys hunts again once the bite ends.
+        Engine.Run(1.5f);
+        k.HitEnemy(1, Mate);
+        Until(() => !k.inSpecialAnimation, 3f);
+        Assert.False(Me.isPlayerDead || Me.inSpecialInteractAnimation || k.inSpecialAnimation);
+        Assert.NotEqual(KeysAI.Mode.Eating, k.CurrentMode);
+        Until(() => Me.inAnimationWithEnemy == k, 10f);
         Until(() => Me.isPlayerDead, 6f);
         Assert.Equal(CauseOfDeath.Mauling, Me.causeOfDeath);
         Engine.Run(0.6f);
