@@ -586,7 +586,7 @@ namespace JupiterIncident
                 // A 20 m sphere swept 80 m along the view, starting 20 m ahead, on layer 22. Only
                 // hits whose root or parent name starts with JI_ are logged.
                 foreach (var h in Physics.SphereCastAll(new Ray(cam.position + cam.forward * 20f, cam.forward),
-                                                        20f, 80f, 1 << 22))
+                                                        20f, 80f, 1 << Content.LayerScanNode))
                 {
                     var node = h.transform.GetComponent<ScanNodeProperties>();
                     if ((node != null && node.transform.root.name.StartsWith("JI_")) ||

@@ -781,7 +781,7 @@ namespace JupiterIncident
             int dmg = force;
             // This hitID takes its damage from ModConfig.LaserDamageToKeys. A hit from a player
             // holding a shotgun deals 999, which ends any normal HP pool.
-            if (hitID == 2011777)
+            if (hitID == LaserGunItem.HitId)
                 dmg = ModConfig.LaserDamageToKeys.Value;
             else if (playerWhoHit != null && playerWhoHit.currentlyHeldObjectServer is ShotgunItem)
                 dmg = 999;

@@ -50,7 +50,7 @@ public class LaserGunItem : GrabbableObject
             insertedBattery.empty = true;
         }
         // The charge is sent scaled by 100, so 0.6 is sent as 60.
-        SyncBatteryServerRpc((int)(insertedBattery.charge * Range));
+        SyncBatteryServerRpc((int)(insertedBattery.charge * 100f));
         Fire();
     }
 
@@ -65,7 +65,7 @@ public class LaserGunItem : GrabbableObject
             insertedBattery.charge = 0;
             insertedBattery.empty = true;
         }
-        SyncBatteryServerRpc((int)(insertedBattery.charge * Range));
+        SyncBatteryServerRpc((int)(insertedBattery.charge * 100f));
         var dir = (target - playerHeldBy.gameplayCamera.transform.position).normalized;
         Fire(dir);
     }
@@ -80,7 +80,7 @@ public class LaserGunItem : GrabbableObject
         Vector3 end = origin + fwd * Range;
         int hitPlayer = -1;
 
-        const int enemyMask = 524288;
+        const int enemyMask = 1 << Content.LayerEnemies;
         int worldMask = StartOfRound.Instance.collidersAndRoomMaskAndDefault | enemyMask | 8;
 
         // Enemies within 1.8 m of the camera are found by overlap first, because the sweep drops
