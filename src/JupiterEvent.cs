@@ -170,9 +170,9 @@ namespace JupiterIncident
 
             // extra keys scattered across the facility
 
-            int surfaceExtra = UnityEngine.Random.Range(ModConfig.ExtraKeysMin.Value,
+            int extraKeys = UnityEngine.Random.Range(ModConfig.ExtraKeysMin.Value,
                                                         ModConfig.ExtraKeysMax.Value + 1);
-            for (int i = 0; i < surfaceExtra; i++)
+            for (int i = 0; i < extraKeys; i++)
             {
                 // These extra keys are not added to refs, so they get no value sync.
                 var p = NavPos(spots[UnityEngine.Random.Range(0, spots.Count)], 6f);
@@ -249,7 +249,7 @@ namespace JupiterIncident
             // The host set scrapValue locally. Clients get these values only from this RPC, 11 s
             // later, and refs and values must stay index-aligned for it.
             rm.StartCoroutine(SyncValuesLater(rm, refs.ToArray(), values.ToArray()));
-            Plugin.Log.LogInfo($"Incident staged: {surfaceExtra} extra keys, bodies at {string.Join(", ", bodySpots)}, gun at {gunNear}");
+            Plugin.Log.LogInfo($"Incident staged: {extraKeys} extra keys, bodies at {string.Join(", ", bodySpots)}, gun at {gunNear}");
         }
 
         /// <summary>
@@ -527,14 +527,14 @@ namespace JupiterIncident
 
             // aim at the nearest Keys and fire the held gun at it
 
-            var me2 = GameNetworkManager.Instance.localPlayerController;
-            if (kb.homeKey.wasPressedThisFrame && me2 != null)
+            var shooter = GameNetworkManager.Instance.localPlayerController;
+            if (kb.homeKey.wasPressedThisFrame && shooter != null)
             {
-                var held = me2.currentlyHeldObjectServer as LaserGunItem;
+                var held = shooter.currentlyHeldObjectServer as LaserGunItem;
                 if (held != null)
                 {
                     var target = LiveKeys.Where(k => k != null && !k.isEnemyDead)
-                        .OrderBy(k => Vector3.Distance(k.transform.position, me2.transform.position))
+                        .OrderBy(k => Vector3.Distance(k.transform.position, shooter.transform.position))
                         .FirstOrDefault();
                     if (target != null)
                     {

@@ -706,27 +706,27 @@ namespace JupiterIncident
 
             // Ring = soft halo + bright core
             var ring = new GameObject("Ring", typeof(RectTransform));
-            var rt2 = (RectTransform)ring.transform;
-            rt2.SetParent(rt, false);
-            rt2.sizeDelta = new Vector2(30, 30);
-            rt2.anchoredPosition = new Vector2(0, 14);
+            var ringRt = (RectTransform)ring.transform;
+            ringRt.SetParent(rt, false);
+            ringRt.sizeDelta = new Vector2(30, 30);
+            ringRt.anchoredPosition = new Vector2(0, 14);
             // The sprite-less Images draw as squares, so the 45° turn shows them as diamonds.
-            rt2.localRotation = Quaternion.Euler(0, 0, 45f);
+            ringRt.localRotation = Quaternion.Euler(0, 0, 45f);
             var halo = ring.AddComponent<UnityEngine.UI.Image>();
             halo.color = new Color(red.r, red.g, red.b, 0.35f);
 
             var dot = new GameObject("Dot", typeof(RectTransform));
-            var rt3 = (RectTransform)dot.transform;
-            rt3.SetParent(rt2, false);
-            rt3.sizeDelta = new Vector2(14, 14);
+            var dotRt = (RectTransform)dot.transform;
+            dotRt.SetParent(ringRt, false);
+            dotRt.sizeDelta = new Vector2(14, 14);
             var core = dot.AddComponent<UnityEngine.UI.Image>();
             core.color = red;
 
             var labelObj = new GameObject("Label", typeof(RectTransform));
-            var rt4 = (RectTransform)labelObj.transform;
-            rt4.SetParent(rt, false);
-            rt4.sizeDelta = new Vector2(220, 44);
-            rt4.anchoredPosition = new Vector2(0, -22);
+            var labelRt = (RectTransform)labelObj.transform;
+            labelRt.SetParent(rt, false);
+            labelRt.sizeDelta = new Vector2(220, 44);
+            labelRt.anchoredPosition = new Vector2(0, -22);
             var text = labelObj.AddComponent<TMPro.TextMeshProUGUI>();
             if (font != null) { text.font = font; }
             text.fontSize = 22;
