@@ -170,13 +170,13 @@ namespace JupiterIncident
 
             // extra keys scattered across the facility
 
-            int extraKeys = UnityEngine.Random.Range(ModConfig.ExtraKeysMin.Value,
+            int extraKeys = Random.Range(ModConfig.ExtraKeysMin.Value,
                                                         ModConfig.ExtraKeysMax.Value + 1);
             for (int i = 0; i < extraKeys; i++)
             {
                 // These extra keys are not added to refs, so they get no value sync.
-                var p = NavPos(spots[UnityEngine.Random.Range(0, spots.Count)], 6f);
-                UnityEngine.Object.Instantiate(rm.keyPrefab, p, Quaternion.identity,
+                var p = NavPos(spots[Random.Range(0, spots.Count)], 6f);
+                Object.Instantiate(rm.keyPrefab, p, Quaternion.identity,
                     rm.spawnedScrapContainer).GetComponent<NetworkObject>().Spawn();
             }
 
@@ -424,7 +424,7 @@ namespace JupiterIncident
         private static IEnumerator SpawnKeysTrickle()
         {
             var rm = RoundManager.Instance;
-            int count = UnityEngine.Random.Range(ModConfig.KeysMin.Value, ModConfig.KeysMax.Value + 1);
+            int count = Random.Range(ModConfig.KeysMin.Value, ModConfig.KeysMax.Value + 1);
             // Max(1, count) avoids a divide by zero when count is 0. A 60 s window with 5 Keys
             // gives a 12 s gap, and each wait falls between 7.2 and 16.8 s.
             float gap = ModConfig.KeysTrickleSeconds.Value / Mathf.Max(1, count);

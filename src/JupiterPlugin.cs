@@ -7,7 +7,6 @@ using BepInEx;
 using BepInEx.Logging;
 using GameNetcodeStuff;
 using HarmonyLib;
-using JupiterIncident;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -288,9 +287,9 @@ namespace JupiterIncident
         {
             // Donors are any item not added by this mod. A two-handed scrap item is preferred,
             // then any item with an icon.
-            List<Item> vanilla = new List<Item>(sor.allItemsList.itemsList.Where((Item i) => i != null && !AllItems.Contains(i)));
-            Item twoHandedDonor = vanilla.FirstOrDefault((Item i) => i.isScrap && i.twoHanded && i.itemIcon != null) ?? vanilla.FirstOrDefault((Item i) => i.itemIcon != null);
-            Item oneHandedDonor = vanilla.FirstOrDefault((Item i) => i.isScrap && !i.twoHanded && i.isConductiveMetal && i.itemIcon != null) ?? twoHandedDonor;
+            List<Item> vanilla = new List<Item>(sor.allItemsList.itemsList.Where(i => i != null && !AllItems.Contains(i)));
+            Item twoHandedDonor = vanilla.FirstOrDefault(i => i.isScrap && i.twoHanded && i.itemIcon != null) ?? vanilla.FirstOrDefault(i => i.itemIcon != null);
+            Item oneHandedDonor = vanilla.FirstOrDefault(i => i.isScrap && !i.twoHanded && i.isConductiveMetal && i.itemIcon != null) ?? twoHandedDonor;
             foreach (Item item in AllItems)
             {
                 Item donor = item.twoHanded ? twoHandedDonor : oneHandedDonor;
@@ -493,7 +492,7 @@ namespace JupiterIncident
 
         public static void Tick()
         {
-            GameNetcodeStuff.PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+            PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             bool inside = local != null && !local.isPlayerDead && local.isInsideFactory && StartOfRound.Instance.shipHasLanded;
             float now = Time.time;
 
@@ -549,7 +548,7 @@ namespace JupiterIncident
             // A body counts only until someone has held it once. It must also not be in the ship
             // or elevator and must sit below y = -50, which is the test used here for being inside
             // the facility.
-            return UnityEngine.Object.FindObjectsOfType<AstronautBodyItem>().Where((AstronautBodyItem b) =>
+            return UnityEngine.Object.FindObjectsOfType<AstronautBodyItem>().Where(b =>
                 b != null && !b.hasBeenHeld && !b.isHeld && !b.isInShipRoom && !b.isInElevator && b.transform.position.y < -50f);
         }
 

@@ -559,7 +559,7 @@ namespace JupiterIncident
             // Prey is dropped beyond 35 m but only picked up within 25 m in FindPrey. The gap
             // stops it from dropping and re-picking at the edge.
             if (prey == null || prey.isEnemyDead ||
-                prey.isOutside != this.isOutside ||
+                prey.isOutside != isOutside ||
                 Vector3.Distance(prey.transform.position, transform.position) > 35f)
             {
                 prey = null;
